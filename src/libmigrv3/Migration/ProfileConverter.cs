@@ -82,15 +82,12 @@ namespace Agilent.B1500.Library.MigrationV3
                 {
                     CovertModuleTable(executor);
                     CovertDependencyTable(executor);
+                    transaction.Commit();
                 }
                 catch 
                 {
                     transaction.Rollback();
                     throw;
-                }
-                finally
-                {
-                    transaction.Commit();
                 }
             }
             
