@@ -23,7 +23,8 @@ namespace Agilent.B1500.Library.Schema
             return new DbCommandExecutor(builder.ToString());
         }
 
-        /// <remarks>sql may hold several statements. </remarks>
+        /// <remarks>sql may hold several statements. CreateCommand joins the command to the
+        /// connection's open transaction, if any. </remarks>
         public void ExecuteNonQuery( string sql )
         {
             using ( SqliteCommand command = this.connection.CreateCommand() )
