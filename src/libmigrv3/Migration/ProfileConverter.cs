@@ -80,8 +80,8 @@ namespace Agilent.B1500.Library.MigrationV3
                 IDbTransaction transaction = executor.BeginTransaction();
                 try 
                 {
-                    CovertModuleTable(executor);
-                    CovertDependencyTable(executor);
+                    ConvertModuleTable(executor);
+                    ConvertDependencyTable(executor);
                     transaction.Commit();
                 }
                 catch 
@@ -128,7 +128,7 @@ namespace Agilent.B1500.Library.MigrationV3
             return text.Replace("'", "''");
         }
 
-        private void CovertModuleTable( DbCommandExecutor executor )
+        private void ConvertModuleTable( DbCommandExecutor executor )
         {
             Process proc = CreateDumpModuleTableProcess();
             proc.Start();
@@ -163,7 +163,7 @@ namespace Agilent.B1500.Library.MigrationV3
             }
         }
 
-        private void CovertDependencyTable( DbCommandExecutor executor )
+        private void ConvertDependencyTable( DbCommandExecutor executor )
         {
             Process proc = CreateDumpDependencyTableProcess();
             proc.Start();
