@@ -38,7 +38,7 @@ namespace Agilent.B1500.Library.MigrationV3
                 foreach ( ProfileConverter converter in converters )
                 {
                     converter.Start();
-                    Console.Write("\b\b\b\b\b{0,4:##0.0%}",  (float)(++count)/(float)numProfiles );
+                    Console.Write("\b\b\b\b\b{0,4:##0.0%}",  (float)(++count)/numProfiles );
                 }
                 Console.Write("\b\b\b\b\b");
                 Console.WriteLine(" done.");
